@@ -423,6 +423,7 @@ namespace com.sap.nw.nwbc.browser_com.implementation {
           }
 
           choosenBrowser.ProcessId = processId;
+          choosenBrowser.SetManager(this);
           _browserLists.AddRunningBrowser(choosenBrowser);
         }
         newListener = choosenBrowser;

@@ -1,5 +1,5 @@
+using System;
 using System.Collections.Generic;
-using com.sap.nw.nwbc.browser_com.implementation.Trace;
 using com.sap.nw.nwbc.util;
 using com.sap.nw.nwbc.util.trace;
 using com.sap.nw.nwbc.util.win32;
@@ -216,7 +216,7 @@ namespace com.sap.nw.nwbc.browser_com.implementation
                         // if during the nint.Zero case, there are at least 2 browsers,
                         // then I really have to differentiate .. 
 
-                        if (browser.WrapperWndHandle != 0)
+                        if (browser.WrapperWndHandle != IntPtr.Zero)
                         {
                             continue;
                         }

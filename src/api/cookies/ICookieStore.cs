@@ -10,7 +10,7 @@ namespace com.sap.nw.nwbc.browser_com.api.cookies {
   /// <summary>
   /// Collection of CookieStores
   /// </summary>
-  public interface ICookieStoreCollectionOld {
+  public interface ICookieStoreCollection {
 
     void AddCookieStore(ICookieStore store);
 
@@ -56,7 +56,7 @@ namespace com.sap.nw.nwbc.browser_com.api.cookies {
   /// <summary>
   /// internal interface for CookieStoreOld and CookieStoreInternalOld
   /// </summary>
-  public interface ICookieStoreInternalOld {
+  public interface ICookieStoreInternal {
     /// <summary>
     /// Get a cookie store based on an ID
     /// </summary>
@@ -71,14 +71,14 @@ namespace com.sap.nw.nwbc.browser_com.api.cookies {
     /// <remarks>Only to be used for internal matters</remarks>
     /// <param name="uri">URL to find cookies for</param>
     /// <returns>collection of CookieData instances. Can be empty, but never null</returns>
-    List<CookieData> GetCookieDatasForUrl(Uri uri);
+    List<ICookieData> GetCookieDatasForUrl(Uri uri);
 
     /// <summary>
     /// Get all cookies
     /// </summary>
     /// <remarks>Only to be used for internal matters</remarks>
     /// <returns>all cookies</returns>
-    List<CookieData> GetAllCookies();
+    List<ICookieData> GetAllCookies();
   }
 
   /// <summary>
@@ -92,7 +92,7 @@ namespace com.sap.nw.nwbc.browser_com.api.cookies {
     MessageId = "ToString", Justification = "Testcase asserts on deriving string")]
   [SuppressMessage("Microsoft.Naming", "CA1720:IdentifiersShouldNotContainTypeNames", MessageId="object", 
     Justification="Refactturing would cause even worst design issues in the code")]
-  public interface ICookieStoreOld {
+  public interface ICookieStore {
     /// <summary>
     /// Add/Set cookie
     /// </summary>

@@ -4,13 +4,10 @@ using System.Diagnostics;
 using System.Security;
 using System.Threading;
 using com.sap.nw.nwbc.browser_com.api;
-using com.sap.nw.nwbc.browser_com.implementation.Config;
-using com.sap.nw.nwbc.browser_com.implementation.Interfaces;
 using com.sap.nw.nwbc.pipelib.NamedPipes;
 using com.sap.nw.nwbc.pipelib.NamedPipes.Utils;
 using com.sap.nw.nwbc.util;
 using com.sap.nw.nwbc.util.trace;
-using com.sap.nw.nwbc.browser_com.implementation.Trace;
 
 namespace com.sap.nw.nwbc.browser_com.implementation.BrowserPipe
 {

@@ -177,6 +177,7 @@ namespace com.sap.nw.nwbc.browser_com.implementation.cookies
         public void RemoveCookieStore(string id)
         {
             var iStore = (ICookieStoreInternal) _cookieStoreCollection.GetCookieStore(id);
+            if (iStore == null) return; // a browser destroyed before its store was created
             var store = (CookieStore) iStore.GetCookieStore(id);
             store.Changed -= OnCookieStoreChanged;
             _cookieStoreCollection.Remove(id);

@@ -196,18 +196,24 @@ namespace com.sap.nw.nwbc.browser_com.tests
         }
 
         [Fact]
-        public void DestroysARunningBrowser()
+        public void DestroysARunningBrowserInAnOpenWindow()
         {
-            Browser browser = Create(_manager, Page("One", "first"));
-            var wrapper = browser.BrowserWrapper;
-            string id = browser.BrowserId, text;
+            using (var form = new Form())
+            {
+                form.Show();
+                var browser = new Browser(null);
+                _manager.CreateBrowser(new CreateBrowserParameter { ParentWindow = form, Url = Page("One", "first") }, browser, BrowserStyle.NewProcess);
+                Assert.True(Wait(() => browser.IsReady));
+                var wrapper = browser.BrowserWrapper;
+                string id = browser.BrowserId, text;
 
-            _manager.DestroyBrowser(id);
-            Assert.Contains(wrapper, _service.Hidden);
-            Assert.True(Wait(() => browser.State == Browser.StateT.Destroyed && _service.Disposed.Contains(wrapper)));
-            Assert.Null(CookieHandler.Instance.CookieStoreCollection.GetCookieStore(id));
-            Assert.Null(browser.BrowserWrapper);
-            Assert.False(_manager.GetDocumentText(id, out text));
+                _manager.DestroyBrowser(id);
+                Assert.Contains(wrapper, _service.Hidden);
+                Assert.True(Wait(() => browser.State == Browser.StateT.Destroyed && _service.Disposed.Contains(wrapper)));
+                Assert.Null(CookieHandler.Instance.CookieStoreCollection.GetCookieStore(id));
+                Assert.Null(browser.BrowserWrapper);
+                Assert.False(_manager.GetDocumentText(id, out text));
+            }
         }
 
         [Fact]

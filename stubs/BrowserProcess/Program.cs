@@ -278,11 +278,12 @@ namespace com.sap.nw.nwbc.browserprocess
             if (_intercepting && responseHeaders != null)
                 Send(browser, "OnResponse", "url", url, "response", responseHeaders);
             Send(browser, "DownloadComplete");
-            if (status != 200)
+            if (status < 200 || status >= 400)
             {
                 if (Flag(Send(browser, "NavigateError", "url", url, "frame", targetFrameName, "statusCode", status, "cancel", false), "cancel"))
                     return;
-                text = "<html><head><title>Navigation failed</title></head><body>" + status + " " + text + "</body></html>";
+                if (responseHeaders == null)
+                    text = "<html><head><title>Navigation failed</title></head><body>" + text + "</body></html>";
             }
             if (load != browser.Loads)
                 return;

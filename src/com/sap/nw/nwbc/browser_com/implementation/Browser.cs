@@ -259,10 +259,9 @@ namespace com.sap.nw.nwbc.browser_com.implementation {
             {
                 Log.Error("Event BrowserProcDestroyed " + this + " contained error code: " + hr);
             }
-            UI.Thread.RunOrBeginRun(new Task( delegate { _manager.OnBrowserDestroyed(this); }));
+            UI.Thread.RunOrBeginRun(new Task( delegate { _manager.OnBrowserDestroyed(this); BrowserWrapper = null; }));
 
             Log.Debug("*********************************************************");
-            BrowserWrapper = null;
         }
         public virtual void OnEventOnResponse(String browserId, IBrowserEvent msg, ref PipeAnswer answer, HRESULT.T hr)
         {

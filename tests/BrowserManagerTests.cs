@@ -177,7 +177,6 @@ namespace com.sap.nw.nwbc.browser_com.tests
             events.Clear();
             wrapper.Navigate(missing, ref _none, ref _none, ref _none, ref _none);
             Assert.True(Has(events, "error: " + missing + " " + unchecked((int)0x800C0005)));
-            Assert.True(Has(events, "title: Navigation failed"));
         }
 
         [Fact]

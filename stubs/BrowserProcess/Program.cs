@@ -273,17 +273,15 @@ namespace com.sap.nw.nwbc.browserprocess
             catch (Exception e) when (e is IOException || e is SocketException || e is UriFormatException || e is UnauthorizedAccessException)
             {
                 status = InetResourceNotFound;
-                text = e.Message;
+                text = null;
             }
             if (_intercepting && responseHeaders != null)
                 Send(browser, "OnResponse", "url", url, "response", responseHeaders);
             Send(browser, "DownloadComplete");
             if (status < 200 || status >= 400)
             {
-                if (Flag(Send(browser, "NavigateError", "url", url, "frame", targetFrameName, "statusCode", status, "cancel", false), "cancel"))
-                    return;
-                if (responseHeaders == null)
-                    text = "<html><head><title>Navigation failed</title></head><body>" + text + "</body></html>";
+                Send(browser, "NavigateError", "url", url, "frame", targetFrameName, "statusCode", status, "cancel", false);
+                return;
             }
             if (load != browser.Loads)
                 return;

@@ -208,8 +208,12 @@ namespace com.sap.nw.nwbc.browserprocess
             if (opener != null)
             {
                 PipeMessage size = Send(opener, "ClientToHostWindow", "cx", width, "cy", height);
-                size.GetParameterValue("cx", out width);
-                size.GetParameterValue("cy", out height);
+                int cx, cy;
+                if (size.GetParameterValue("cx", out cx) && size.GetParameterValue("cy", out cy))
+                {
+                    width = cx;
+                    height = cy;
+                }
             }
             var browser = new Browser { Frame = X11.CreateWindow(parent, width, height) };
             lock (Creating)

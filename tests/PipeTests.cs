@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using com.sap.nw.nwbc.browser_com.api;
+using com.sap.nw.nwbc.browser_com.implementation;
 using com.sap.nw.nwbc.browser_com.implementation.BrowserPipe;
 using com.sap.nw.nwbc.pipelib.NamedPipes;
 using Xunit;
@@ -11,12 +12,14 @@ namespace com.sap.nw.nwbc.browser_com.tests
 {
     public class PipeTests
     {
-        private static Process StartBrowserProcess(EventPipeServer server)
+        private static Process StartBrowserProcess(EventPipeServer server, string token)
         {
             server.CreatePipe("Test_");
             server.WaitForClientMessages(true);
             string program = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BrowserProcess.exe");
-            Process process = Process.Start(new ProcessStartInfo(program, server.PipeName) { UseShellExecute = false });
+            var startInfo = new ProcessStartInfo(program, server.PipeName) { UseShellExecute = false };
+            startInfo.EnvironmentVariables[PipeManager.TokenVariable] = token;
+            Process process = Process.Start(startInfo);
             server.WaitUntilInitialized(30000);
             return process;
         }
@@ -31,7 +34,7 @@ namespace com.sap.nw.nwbc.browser_com.tests
                 if (msg.GetEventName() == EventPipeServer.InternalEventPipeBroken)
                     msg.GetValue("comment", out comment);
             };
-            Process process = StartBrowserProcess(server);
+            Process process = StartBrowserProcess(server, server.Token);
 
             Assert.True(server.Initialized);
             Assert.Equal(1, server.PipeProtocolVersion);
@@ -47,12 +50,19 @@ namespace com.sap.nw.nwbc.browser_com.tests
         }
 
         [Fact]
-        public void IsNotInitializedWhenTheBrowserProcessRefusesInit()
+        public void IsNotInitializedWhenTheBrowserProcessRefusesInitOrSendsAWrongToken()
         {
             var server = new EventPipeServer(new CommandPipeClient(), 0);
-            Process process = StartBrowserProcess(server);
+            Process process = StartBrowserProcess(server, server.Token);
 
             Assert.False(server.Initialized);
+            process.Kill();
+
+            var other = new EventPipeServer(new CommandPipeClient(), 12);
+            var answer = new CommandAnswer();
+            process = StartBrowserProcess(other, new EventPipeServer(new CommandPipeClient(), 12).Token);
+            Assert.False(other.Initialized);
+            Assert.False(other.CommandPipe.SendMsg(new TestCommand(), ref answer));
             process.Kill();
         }
     }

@@ -1,7 +1,8 @@
 // Stand-in for the browser process, the program that hosts the web browsers of the client and can't be had here.
-// It speaks the client's pipe protocol: it connects to the event pipe named on its command line, serves its own
-// command pipe, makes each browser's frame an X11 window, loads file: and http: pages itself (text, title,
-// response headers) and reports them with the browser events. No rendering, no script engine.
+// It speaks the client's pipe protocol: it connects to the event pipe named on its command line, sends back the token
+// that its environment holds, serves its own command pipe, makes each browser's frame an X11 window, loads file: and
+// http: pages itself (text, title, response headers) and reports them with the browser events. No rendering, no
+// script engine.
 // Each command is answered on the command pipe's thread; the events that it causes are sent afterwards by the
 // work thread, so that a client that sends a command while it handles an event never waits in a circle.
 using System;
@@ -51,7 +52,7 @@ namespace com.sap.nw.nwbc.browserprocess
             commands.WaitForClientMessages(true);
             Events.Open(args[0], 10000);
             Send(new PipeMessage("UpAndRunning"), "CommandPipe", commands.PipeName, "version", ProtocolVersion,
-                "productVersion", ProductVersion);
+                "productVersion", ProductVersion, "token", Environment.GetEnvironmentVariable("NWBC_BROWSER_PIPE_TOKEN"));
             foreach (Action work in Work.GetConsumingEnumerable())
                 work();
         }

@@ -22,6 +22,10 @@ namespace com.sap.nw.nwbc.browser_com.implementation
     {
         private const string EventPipePrefix = "NwbcBrowserEvents_";
         private const int InitTimeout = 30000;
+        /// <summary>
+        ///   The environment variable that hands the event pipe's token to the browser process.
+        /// </summary>
+        public const string TokenVariable = "NWBC_BROWSER_PIPE_TOKEN";
 
         private readonly IPipeListener _pipeListener;
         private readonly INewBrowserListener _newBrowserListener;
@@ -66,7 +70,9 @@ namespace com.sap.nw.nwbc.browser_com.implementation
 
                     string program = Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
                         ConfigManager.Instance.ReadValue<string>(ConfigEntry.BrowserProcessPath));
-                    _process = Process.Start(new ProcessStartInfo(program, eventPipe.PipeName) { UseShellExecute = false });
+                    var startInfo = new ProcessStartInfo(program, eventPipe.PipeName) { UseShellExecute = false };
+                    startInfo.EnvironmentVariables[TokenVariable] = eventPipe.Token;
+                    _process = Process.Start(startInfo);
                     Log.Debug("Started browser process ", _process.Id, ": ", program);
 
                     eventPipe.WaitUntilInitialized(InitTimeout);

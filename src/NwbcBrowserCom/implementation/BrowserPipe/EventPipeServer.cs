@@ -97,6 +97,11 @@ namespace com.sap.nw.nwbc.browser_com.implementation.BrowserPipe
         ///<inheritdoc />
         public int PipeProductVersion { get => _pipeProductVersion; set => _pipeProductVersion = value; }
 
+        /// <summary>
+        ///   The token that the browser process gets at its start and must send back with UpAndRunning.
+        /// </summary>
+        public string Token { get; } = Guid.NewGuid().ToString("N");
+
         public override void CreatePipe(string strPrefix)
         {
             base.CreatePipe(strPrefix);
@@ -250,6 +255,13 @@ namespace com.sap.nw.nwbc.browser_com.implementation.BrowserPipe
 
         private void OnEventUpAndRunning(string strCommandPipeName, int pipeProtocolVersion, int productVersion, SecureString tokenSentBack)
         {
+            if (tokenSentBack == null || new System.Net.NetworkCredential("", tokenSentBack).Password != Token)
+            {
+                Log.Error("UpAndRunning without the right token: command pipe not opened");
+                _state = StateT.InitFailed;
+                _eventInitialized.Set();
+                return;
+            }
             _commandPipeClient.OpenPipe(strCommandPipeName);
             _state = StateT.OpenedCmdPipe;
             Log.Debug("====> command pipe connected");

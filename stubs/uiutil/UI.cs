@@ -28,11 +28,33 @@ namespace com.sap.nw.nwbc.uiutil.api
         /// </summary>
         public void RunOrBeginRun(Task task)
         {
-            Form form = Application.OpenForms.Count > 0 ? Application.OpenForms[0] : null;
-            if (form != null && form.InvokeRequired)
+            Form form = OtherThreadsForm();
+            if (form != null)
                 form.BeginInvoke(task.Work);
             else
                 task.Work();
+        }
+
+        /// <summary>
+        ///   Runs the task on the window thread of the first open form and waits for it when called from another
+        ///   thread; runs it at once otherwise.
+        /// </summary>
+        public void Run(Task task)
+        {
+            Form form = OtherThreadsForm();
+            if (form != null)
+                form.Invoke(task.Work);
+            else
+                task.Work();
+        }
+
+        /// <summary>
+        ///   The first open form if its window thread is not this thread, else null.
+        /// </summary>
+        private static Form OtherThreadsForm()
+        {
+            Form form = Application.OpenForms.Count > 0 ? Application.OpenForms[0] : null;
+            return form != null && form.InvokeRequired ? form : null;
         }
     }
 }

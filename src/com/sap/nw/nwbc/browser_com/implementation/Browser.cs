@@ -513,7 +513,7 @@ namespace com.sap.nw.nwbc.browser_com.implementation {
         msg.GetValue("headers", out headers);
         bool cancel = false;
         msg.GetValue("cancel", out cancel);
-        UI.Thread.RunOrBeginRun(new Task(delegate
+        UI.Thread.Run(new Task(delegate
         {
             /*#
              * just pass on the call to the application specific part
@@ -521,15 +521,15 @@ namespace com.sap.nw.nwbc.browser_com.implementation {
             lock (_wrapper)
             {
                 _wrapper.EvBeforeNavigate2(pDisp, url, flags, targetFrameName, postData, headers, ref cancel);
-                /*#
-                 * send out parameters as answer
-                 */
-                EncodedParameterMap outputs = new EncodedParameterMap();
-                outputs.Add("cancel", cancel.ToString());
-                PipeAnswer pipeAnswer = new BrowserPipe.EventAnswer(msg.GetEventName(), HRESULT.T.S_OK,
-                    "out parameter", outputs);
             }
         }));
+        /*#
+         * send out parameters as answer
+         */
+        EncodedParameterMap outputs = new EncodedParameterMap();
+        outputs.Add("cancel", cancel.ToString());
+        answer = new BrowserPipe.EventAnswer(msg.GetEventName(), HRESULT.T.S_OK,
+            "out parameter", outputs);
     }
 
     private void OnNewWindow2(IBrowserEvent msg, ref PipeAnswer answer)
@@ -537,7 +537,7 @@ namespace com.sap.nw.nwbc.browser_com.implementation {
         Object pDisp = null;
         bool cancel;
         msg.GetValue("cancel", out cancel);
-        UI.Thread.RunOrBeginRun(new Task(delegate { _wrapper.EvNewWindow2(ref pDisp, ref cancel); }));
+        UI.Thread.Run(new Task(delegate { _wrapper.EvNewWindow2(ref pDisp, ref cancel); }));
         /*#
          * send out parameters as answer
          */
@@ -655,7 +655,7 @@ namespace com.sap.nw.nwbc.browser_com.implementation {
         msg.GetValue("isChildWindow", out isChildWindow);
         bool cancel = false;
         msg.GetValue("cancel", out cancel);
-        UI.Thread.RunOrBeginRun(new Task(delegate { _wrapper.EvWindowClosing(isChildWindow, ref cancel); }));
+        UI.Thread.Run(new Task(delegate { _wrapper.EvWindowClosing(isChildWindow, ref cancel); }));
         EncodedParameterMap outputs = new EncodedParameterMap();
         outputs.Add("cancel", cancel.ToString());
         answer = new BrowserPipe.EventAnswer(msg.GetEventName(), HRESULT.T.S_OK,
@@ -668,7 +668,7 @@ namespace com.sap.nw.nwbc.browser_com.implementation {
         msg.GetValue("cx", out cx);
         long cy = 0;
         msg.GetValue("cy", out cy);
-        UI.Thread.RunOrBeginRun(new Task(delegate { _wrapper.EvClientToHostWindow(ref cx, ref cy); }));
+        UI.Thread.Run(new Task(delegate { _wrapper.EvClientToHostWindow(ref cx, ref cy); }));
         EncodedParameterMap outputs = new EncodedParameterMap();
         outputs.Add("cx", cx.ToString());
         outputs.Add("cy", cy.ToString());
@@ -689,20 +689,20 @@ namespace com.sap.nw.nwbc.browser_com.implementation {
         bool cancel;
         msg.GetValue("activeDocument", out activeDocument);
         msg.GetValue("cancel", out cancel);
-            UI.Thread.RunOrBeginRun(new Task(delegate
+            UI.Thread.Run(new Task(delegate
         {
             lock (_wrapper)
             {
                 _wrapper.EvFileDownload(ref activeDocument, ref cancel);
-                /*#
-                 * send out parameters as answer
-                 */
-                EncodedParameterMap outputs = new EncodedParameterMap();
-                        outputs.Add("cancel", cancel.ToString());
-                        PipeAnswer pipeAnswer = new BrowserPipe.EventAnswer(msg.GetEventName(),
-                            HRESULT.T.S_OK, "out parameter", outputs);
             }
         }));
+        /*#
+         * send out parameters as answer
+         */
+        EncodedParameterMap outputs = new EncodedParameterMap();
+        outputs.Add("cancel", cancel.ToString());
+        answer = new BrowserPipe.EventAnswer(msg.GetEventName(),
+            HRESULT.T.S_OK, "out parameter", outputs);
     }
 
     private void OnNavigateError(IBrowserEvent msg, ref PipeAnswer answer)
@@ -716,7 +716,7 @@ namespace com.sap.nw.nwbc.browser_com.implementation {
         msg.GetValue("statusCode", out statusCode);
         bool cancel;
         msg.GetValue("cancel", out cancel);
-        UI.Thread.RunOrBeginRun(new Task(delegate { _wrapper.EvNavigateError(pDisp, ref url, ref frame, ref statusCode, ref cancel); }));
+        UI.Thread.Run(new Task(delegate { _wrapper.EvNavigateError(pDisp, ref url, ref frame, ref statusCode, ref cancel); }));
         /*#
          * send out parameters as answer
          */
@@ -766,7 +766,7 @@ namespace com.sap.nw.nwbc.browser_com.implementation {
         msg.GetValue("urlContex", out urlContex);
         string url = "";
         msg.GetValue("url", out url);
-            UI.Thread.RunOrBeginRun(new Task(delegate { _wrapper.EvNewWindow3(ref pDisp, ref cancel, flags, urlContex, url); }));
+            UI.Thread.Run(new Task(delegate { _wrapper.EvNewWindow3(ref pDisp, ref cancel, flags, urlContex, url); }));
         /*#
          * send out parameters as answer
          */

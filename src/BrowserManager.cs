@@ -276,7 +276,9 @@ namespace com.sap.nw.nwbc.browser_com.implementation {
           browserToDestroy = _browserLists.FindRunningBrowser(browserId);
           if ( _style == BrowserStyle.InProcess ) {
             // Directly call the callback function and destroy the browser
-            OnBrowserDestroyed(browserToDestroy);
+            if ( browserToDestroy != null ) {
+              OnBrowserDestroyed(browserToDestroy);
+            }
             return;
           }
 

@@ -1,10 +1,14 @@
 using System;
 using System.Diagnostics;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using com.sap.nw.nwbc.browser_com.api;
 using com.sap.nw.nwbc.browser_com.implementation;
+using com.sap.nw.nwbc.browser_com.implementation.BrowserPipe;
 using com.sap.nw.nwbc.browser_com.implementation.cookies;
+using com.sap.nw.nwbc.pipelib.NamedPipes;
+using com.sap.nw.nwbc.pipelib.NamedPipes.Utils;
 using com.sap.nw.nwbc.util.win32;
 using Xunit;
 using static com.sap.nw.nwbc.browser_com.tests.Helpers;
@@ -63,6 +67,7 @@ namespace com.sap.nw.nwbc.browser_com.tests
             _manager.DestroyBrowser(browser.BrowserId);
             Assert.Contains(browser.BrowserWrapper, _service.Disposed);
             Assert.True(browser.BrowserWrapper.IsDisposed);
+            _manager.DestroyBrowser(browser.BrowserId); // already destroyed: nothing to do
         }
 
         [Fact]
@@ -179,19 +184,53 @@ namespace com.sap.nw.nwbc.browser_com.tests
             Assert.True(Has(events, "error: " + missing + " " + unchecked((int)0x800C0005)));
         }
 
+        /// <summary>
+        ///   Hands the event to the browser from another thread, as the event pipe does, and returns its answer.
+        /// </summary>
+        private static PipeAnswer Answer(Browser browser, string eventText)
+        {
+            var msg = new Event { Text = eventText };
+            msg.Parse();
+            PipeAnswer answer = null;
+            bool handled = false;
+            var thread = new Thread(() => browser.OnDWebBrowserEvent2(browser.BrowserId, msg, HRESULT.T.S_OK, ref answer, ref handled));
+            thread.Start();
+            Assert.True(Wait(() => !thread.IsAlive));
+            return answer;
+        }
+
         [Fact]
         public void SendsTheValueThatAHandlerSetBackToTheBrowserProcess()
         {
-            Browser browser = Create(_manager, Page("One", "first"));
-            var events = Record(browser.BrowserWrapper);
-            browser.BrowserWrapper.NewWindow3 += (ref object pDisp, ref bool cancel, uint flags, string context, string u) => cancel = true;
-            object blank = "_blank";
-            string url = Page("Two", "second");
+            using (var form = new Form())
+            {
+                form.Show(); // the handlers run on the window thread, as in the client
+                Browser browser = Create(_manager, Page("One", "first"));
+                var wrapper = browser.BrowserWrapper;
+                var events = Record(wrapper);
+                wrapper.NewWindow3 += (ref object pDisp, ref bool cancel, uint flags, string context, string u) => cancel = true;
+                object blank = "_blank";
+                string url = Page("Two", "second"), cancelled = Page("Cancelled", "cancelled");
+                wrapper.BeforeNavigate2 += (object pDisp, object u, object flags, object frame, object postData, object headers, ref bool cancel) => cancel = cancelled.Equals(u);
 
-            Assert.True(_manager.Navigate(browser.BrowserId, Page("Popup", "popup"), ref _none, ref blank, ref _none, ref _none));
-            Assert.True(_manager.Navigate(browser.BrowserId, url, ref _none, ref _none, ref _none, ref _none));
-            Assert.True(Has(events, "complete: " + url));
-            Assert.Empty(_service.NewBrowsers);
+                Assert.True(_manager.Navigate(browser.BrowserId, Page("Popup", "popup"), ref _none, ref blank, ref _none, ref _none));
+                Assert.True(_manager.Navigate(browser.BrowserId, cancelled, ref _none, ref _none, ref _none, ref _none));
+                Assert.True(_manager.Navigate(browser.BrowserId, url, ref _none, ref _none, ref _none, ref _none));
+                Assert.True(Has(events, "complete: " + url));
+                Assert.DoesNotContain("title: Cancelled", events);
+                Assert.Empty(_service.NewBrowsers);
+
+                // events that the browser process here does not send
+                wrapper.NewWindow2 += (ref object pDisp, ref bool cancel) => cancel = true;
+                wrapper.WindowClosing += (bool isChildWindow, ref bool cancel) => cancel = true;
+                wrapper.FileDownload += (ref bool activeDocument, ref bool cancel) => cancel = true;
+                wrapper.NavigateError += (object pDisp, ref object u, ref object frame, ref object status, ref bool cancel) => cancel = true;
+                wrapper.ClientToHostWindow += (ref long cx, ref long cy) => { cx = 200; cy = 100; };
+                foreach (string name in new[] { "NewWindow2", "WindowClosing", "FileDownload", "NavigateError" })
+                    Assert.Equal(name + ": True", name + ": " + Answer(browser, name + "\ncancel=False").Parameters["cancel"]);
+                PipeAnswer size = Answer(browser, "ClientToHostWindow\ncx=640&cy=480");
+                Assert.Equal("200 100", size.Parameters["cx"] + " " + size.Parameters["cy"]);
+            }
         }
 
         [Fact]
@@ -234,10 +273,15 @@ namespace com.sap.nw.nwbc.browser_com.tests
             Browser browser = Create(_manager, Page("One", "first"));
             var wrapper = browser.BrowserWrapper;
             Process process = Process.GetProcessById(_manager.ProcessId);
+            var inProcess = new Browser(null);
+            _manager.CreateBrowser(new CreateBrowserParameter { ParentWindow = Parent(), Url = Page("In", "process") }, inProcess, BrowserStyle.InProcess);
 
             _manager.DoShutdown(process.Id, "closing");
             Assert.Equal(Browser.StateT.Shutdown, browser.State);
             Assert.Contains(wrapper, _service.Disposed);
+            Assert.DoesNotContain(inProcess.BrowserWrapper, _service.Disposed);
+            _manager.DestroyBrowser(inProcess.BrowserId); // still running: it is not of that process
+            Assert.Contains(inProcess.BrowserWrapper, _service.Disposed);
             Assert.True(process.WaitForExit(30000));
             Assert.True(Wait(() => _service.Shutdowns.Count > 0));
             Assert.StartsWith(process.Id + ": ", _service.Shutdowns[0]);

@@ -159,7 +159,7 @@ namespace com.sap.nw.nwbc.browser_com.implementation
                         browser.OnShutdown(browser.BrowserId, reason);
                 }
 
-                list.Clear();
+                list.RemoveAll(browser => browser.ProcessId == processId);
             }
         }
 
@@ -238,7 +238,8 @@ namespace com.sap.nw.nwbc.browser_com.implementation
             if (foundBrowser != null)
             {
                 if (bRemove)
-                    list.Remove(foundBrowser);
+                    lock (list)
+                        list.Remove(foundBrowser);
             }
 
             return foundBrowser;

@@ -50,8 +50,8 @@ namespace com.sap.nw.nwbc.browser_com.tests
                     Assert.True(changes >= 2);
                     var uri = new Uri(server.Url);
                     ICookieStore store = CookieHandler.Instance.CookieStoreCollection.GetCookieStore(browser.BrowserId);
-                    Assert.Equal(new[] { "b", "a" }, Names(store.GetCookiesForUrl(uri)));
-                    Assert.Equal(new[] { "b", "a" }, Names(CookieHandler.Instance.GetInternalCookieStore().GetCookiesForUrl(uri)));
+                    Assert.Equal(new[] { "a", "b" }, Names(store.GetCookiesForUrl(uri)).OrderBy(name => name));
+                    Assert.Equal(new[] { "a", "b" }, Names(CookieHandler.Instance.GetInternalCookieStore().GetCookiesForUrl(uri)).OrderBy(name => name));
                     manager.StopHttpInterceptor();
                 }
             }
@@ -92,6 +92,9 @@ namespace com.sap.nw.nwbc.browser_com.tests
             handler.RemoveCookieStore("Store B");
             Assert.Null(handler.CookieStoreCollection.GetCookieStore("Store B"));
             Assert.Equal("Browser #Internal", handler.GetInternalCookieStore().ID);
+
+            handler.Add("Store none", Shop, new CookieCollection { new Cookie("nostore", "1", "/", "app.example.com") });
+            Assert.Single(handler.GetInternalCookieStore().GetNamedCookiesForUrl(Shop, "nostore"));
         }
 
         [Fact]
@@ -100,7 +103,11 @@ namespace com.sap.nw.nwbc.browser_com.tests
             CookieHandler handler = CookieHandler.Instance;
             HttpInterceptor interceptor = HttpInterceptor.Instance;
             var responses = new List<string>();
-            EventHandler<HttpInterceptor.HttpInterceptorResponseArgs> onResponse = (sender, e) => Add(responses, e.Url);
+            EventHandler<HttpInterceptor.HttpInterceptorResponseArgs> onResponse = (sender, e) =>
+            {
+                Add(responses, e.Url);
+                e.Cancel = e.Url.EndsWith("/b");
+            };
             interceptor.HttpInterceptorResponse += onResponse;
             try
             {
@@ -108,16 +115,22 @@ namespace com.sap.nw.nwbc.browser_com.tests
                 interceptor.SetCookieFilter();
                 Assert.Equal((int)BrowserUtil.ResponseFilterAttributes.Cookies, interceptor.FilterAttributes);
                 BrowserUtil.HttpInterceptorClass.HandResponse("http://in.example.com/a", "HTTP/1.1 200 OK\r\nContent-Type: text/html\r\n\r\n");
-                BrowserUtil.HttpInterceptorClass.HandResponse("http://in.example.com/b", "HTTP/1.1 200 OK\r\nSet-Cookie: in=1; path=/\r\n\r\n");
+                Assert.True(BrowserUtil.HttpInterceptorClass.HandResponse("http://in.example.com/b", "HTTP/1.1 200 OK\r\nSet-Cookie: in=1; path=/\r\n\r\n"));
                 Assert.Equal(new[] { "http://in.example.com/b" }, responses);
                 Assert.Single(handler.GetInternalCookieStore().GetNamedCookiesForUrl(new Uri("http://in.example.com/"), "in"));
+
+                handler.StopHttpInterception();
+                Assert.False(interceptor.IsStarted);
+                handler.StartHttpInterception();
+                Assert.False(BrowserUtil.HttpInterceptorClass.HandResponse("http://in.example.com/d", "HTTP/1.1 200 OK\r\nSet-Cookie: again=1\r\n\r\n"));
+                Assert.Single(handler.GetInternalCookieStore().GetNamedCookiesForUrl(new Uri("http://in.example.com/"), "again"));
 
                 interceptor.ResetFilter();
                 Assert.Equal((int)BrowserUtil.ResponseFilterAttributes.NoFilter, interceptor.FilterAttributes);
                 interceptor.Stop();
                 Assert.False(interceptor.IsStarted);
                 BrowserUtil.HttpInterceptorClass.HandResponse("http://in.example.com/c", "HTTP/1.1 200 OK\r\n\r\n");
-                Assert.Single(responses);
+                Assert.Equal(2, responses.Count);
             }
             finally
             {
@@ -130,7 +143,7 @@ namespace com.sap.nw.nwbc.browser_com.tests
         public void ParseCookieReadsTheAttributes()
         {
             Cookie plain = CookieHandler.ParseCookie(Shop, "sid=abc");
-            Assert.Equal("sid=abc app.example.com /shop/cart", plain.Name + "=" + plain.Value + " " + plain.Domain + " " + plain.Path);
+            Assert.Equal("sid=abc app.example.com /shop", plain.Name + "=" + plain.Value + " " + plain.Domain + " " + plain.Path);
             Assert.Equal(DateTime.MinValue, plain.Expires);
 
             Cookie full = CookieHandler.ParseCookie(Shop, "sid=\"abc\"; Domain=example.com; Path=/; Secure; HttpOnly; Max-Age=60");

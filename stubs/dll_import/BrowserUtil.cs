@@ -1,6 +1,7 @@
 // Stand-in for com.sap.nw.nwbc.browser_com.api.dll_import.BrowserUtil, the import of a native COM HTTP interceptor
 // that can't be had here. A plain stand-in: it does not watch any traffic; each response handed to it through
-// HandResponse fires the response event of each started interceptor whose filter the response passes.
+// HandResponse fires the response event of each started interceptor whose filter the response passes, and the cancel
+// that a handler sets comes back to the caller.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -46,20 +47,24 @@ namespace com.sap.nw.nwbc.browser_com.api.dll_import
             }
 
             /// <summary>
-            ///   Hands a response that this process received (its url and its header lines) to each started interceptor.
+            ///   Hands a response that this process received (its url and its header lines) to each started interceptor;
+            ///   true if a handler cancelled it.
             /// </summary>
-            public static void HandResponse(string url, string responseHeaders)
+            public static bool HandResponse(string url, string responseHeaders)
             {
                 HttpInterceptorClass[] started;
                 lock (Started)
                     started = Started.ToArray();
+                bool cancelled = false;
                 foreach (HttpInterceptorClass interceptor in started)
                 {
                     bool cancel = false;
                     ResponseHandler handler = interceptor.OnResponse;
                     if (handler != null && interceptor.Passes(responseHeaders.ToLowerInvariant()))
                         handler(url, responseHeaders, ref cancel);
+                    cancelled |= cancel;
                 }
+                return cancelled;
             }
 
             private bool Passes(string headers)

@@ -151,6 +151,7 @@ namespace com.sap.nw.nwbc.browser_com.implementation.cookies
         {
             if (!HttpInterceptor.Instance.IsStarted) return;
             HttpInterceptor.Instance.HttpInterceptorResponse -= OnHttpInterceptorResponse;
+            HttpInterceptor.Instance.Stop();
         }
 
         /// <summary>
@@ -178,7 +179,7 @@ namespace com.sap.nw.nwbc.browser_com.implementation.cookies
         {
             var iStore = (ICookieStoreInternal) _cookieStoreCollection.GetCookieStore(id);
             if (iStore == null) return; // a browser destroyed before its store was created
-            var store = (CookieStore) iStore.GetCookieStore(id);
+            var store = (CookieStore) iStore;
             store.Changed -= OnCookieStoreChanged;
             _cookieStoreCollection.Remove(id);
         }
@@ -223,7 +224,8 @@ namespace com.sap.nw.nwbc.browser_com.implementation.cookies
             {
                 return;
             }
-            var iTargetCookieStore = CookieStoreFromId(id ?? InternalStoreId);
+            // a store that is not there (yet): the cookies go to the internal store, as those of responses do
+            var iTargetCookieStore = CookieStoreFromId(id ?? InternalStoreId) ?? CookieStoreFromId(InternalStoreId);
             foreach (Cookie cookie in collection)
             {
                 iTargetCookieStore.Add(url, cookie, string.Empty);
@@ -282,7 +284,7 @@ namespace com.sap.nw.nwbc.browser_com.implementation.cookies
                 string s = headers.Substring(start, end - start);
                 if (s.ToLower().Contains(c_cookiePrefix))
                 {
-                    cookieList.Add(s.Substring(c_cookiePrefix.Length + 1));
+                    cookieList.Add(s.Substring(c_cookiePrefix.Length).TrimStart());
                 }
                 start = end + 2;
                 end = headers.IndexOf("\r\n", start);
@@ -304,7 +306,8 @@ namespace com.sap.nw.nwbc.browser_com.implementation.cookies
 
             var cookie = new Cookie();
             cookie.Domain = uri.Host;
-            cookie.Path = uri.AbsolutePath;
+            // the default path is the folder of the page
+            cookie.Path = uri.AbsolutePath.Substring(0, Math.Max(1, uri.AbsolutePath.LastIndexOf('/')));
 
             while (parser.GetNextNameValue(out name, out val))
             { // Loop through all existing attributes of the cookie. The first
@@ -324,7 +327,7 @@ namespace com.sap.nw.nwbc.browser_com.implementation.cookies
                         case c_cookieVersion:
                             break;
                         case c_cookieComment:
-                            if (cookie.Comment != null)
+                            if (cookie.Comment.IsSet())
                                 continue;
                             cookie.Comment = val;
                             break;
@@ -986,8 +989,8 @@ namespace com.sap.nw.nwbc.browser_com.implementation.cookies
                         var nameValue = cookieData.Split(new[] { '=' }, 2);
                         var newCookie = new Cookie
                                             {
-                                                Name = nameValue[0],
-                                                Value = nameValue[1].Replace(";", ""),
+                                                Name = nameValue[0].TrimEnd(';'),
+                                                Value = nameValue.Length > 1 ? nameValue[1].Replace(";", "") : "",
                                                 Domain = uri.Host
                                             };
 

@@ -119,6 +119,7 @@ namespace com.sap.nw.nwbc.browser_com.implementation.cookies
             if(evt != null) {
                 evt(this, e);
             }
+            cancel = e.Cancel;
         }
         /// <summary>
         /// log the currently selected filter for http responses

@@ -60,6 +60,11 @@ namespace com.sap.nw.nwbc.browser_com.example
         [STAThread]
         static void Main(string[] args)
         {
+            if (args.Length == 0)
+            {
+                Console.WriteLine("usage: Example.exe url");
+                return;
+            }
             var form = new Form { Text = "browser_com example", Size = new Size(800, 600) };
             var manager = new BrowserManager(new BrowserService(), null, 12);
             var browser = new Browser(null);

@@ -60,7 +60,7 @@ namespace com.sap.nw.nwbc.browser_com.tests
 
             var other = new EventPipeServer(new CommandPipeClient(), 12);
             var answer = new CommandAnswer();
-            process = StartBrowserProcess(other, new EventPipeServer(new CommandPipeClient(), 12).Token);
+            process = StartBrowserProcess(other, "not the token");
             Assert.False(other.Initialized);
             Assert.False(other.CommandPipe.SendMsg(new TestCommand(), ref answer));
             process.Kill();

@@ -1204,7 +1204,7 @@ namespace com.sap.nw.nwbc.browser_com.implementation.cookies
         }
 
         /// <summary>
-        /// Checks if the cookie path is rooted in the given path, or if the path of both cookies are equal.
+        /// Checks if the given path is rooted in the cookie path, or if both paths are equal.
         /// </summary>
         private static bool IsEqualOrRootPath(string cookiePath, string uriPath)
         {
@@ -1214,8 +1214,8 @@ namespace com.sap.nw.nwbc.browser_com.implementation.cookies
                 return true;
             }
 
-            string strLongPath = uriPath.Length >= cookiePath.Length ? uriPath : cookiePath;
-            string strShortPath = uriPath.Length < cookiePath.Length ? uriPath : cookiePath;
+            string strLongPath = uriPath;
+            string strShortPath = cookiePath;
 
             if (strLongPath.StartsWith(strShortPath))
             {

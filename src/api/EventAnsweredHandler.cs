@@ -7,6 +7,6 @@ namespace com.sap.nw.nwbc.browser_com.api {
   /// </summary>
   /// <param name="msg">Browser event.</param>
   /// <param name="encodedParamMap">Parameter map which wher send with the answer.</param>
-  /// <seealso cref="EventResceivedHandler" />
+  /// <seealso cref="EventReceivedHandler" />
   public delegate void EventAnsweredHandler(IBrowserEvent msg, ref EncodedParameterMap encodedParamMap);
 }

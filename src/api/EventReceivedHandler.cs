@@ -9,5 +9,5 @@ namespace com.sap.nw.nwbc.browser_com.api {
   /// <param name="msg">The browser event.</param>
   /// <param name="answer">The answer which is send back to the main future.</param>
   /// <seealso cref="EventAnsweredHandler" />
-  public delegate void EventResceivedHandler(IBrowserEvent msg, ref PipeAnswer answer);
+  public delegate void EventReceivedHandler(IBrowserEvent msg, ref PipeAnswer answer);
 }

@@ -128,11 +128,11 @@ namespace com.sap.nw.nwbc.browser_com.implementation.BrowserPipe
         {
             return  new Event();
         }
-        public event EventResceivedHandler EventReceivedHandler;
+        public event EventReceivedHandler EventReceivedHandler;
 
         private void FireEventReceived(IBrowserEvent msg, ref PipeAnswer answer)
         {
-            EventResceivedHandler tmp = EventReceivedHandler;
+            EventReceivedHandler tmp = EventReceivedHandler;
             if (tmp != null)
                 tmp(msg, ref answer);
         }

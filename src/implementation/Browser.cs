@@ -196,8 +196,8 @@ namespace com.sap.nw.nwbc.browser_com.implementation {
                 } else if (State == StateT.RestartWhenCreated)
                 {
                     Log.Debug("Going to restart transaction in session: " + this);
-                    UI.Thread.RunOrBeginRun(new Task(delegate { Object status = null, type = null, controlId = null, pbHandled = null;
-                        _manager.Navigate(browserId, _restartUrl, ref status, ref type, ref controlId, ref pbHandled); }));
+                    UI.Thread.RunOrBeginRun(new Task(delegate { Object flags = null, targetFrameName = null, postData = null, headers = null;
+                        _manager.Navigate(browserId, _restartUrl, ref flags, ref targetFrameName, ref postData, ref headers); }));
                 }
 
                 if (HRESULT.SUCCEEDED(hr))

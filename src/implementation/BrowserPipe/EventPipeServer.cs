@@ -266,7 +266,7 @@ namespace com.sap.nw.nwbc.browser_com.implementation.BrowserPipe
             _state = StateT.OpenedCmdPipe;
             Log.Debug("====> command pipe connected");
 
-            var initCmd = new InitCommand(null, _fontSize, InitCommand.AccessibilityMode.Off, false, true);
+            var initCmd = new InitCommand(Theme, _fontSize, InitCommand.AccessibilityMode.Off, false, true);
             var cmdAns = new CommandAnswer();
             _commandPipeClient.SendMsg(initCmd, ref cmdAns);
             HRESULT.T hr = default(HRESULT.T);

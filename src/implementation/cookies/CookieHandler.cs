@@ -177,9 +177,8 @@ namespace com.sap.nw.nwbc.browser_com.implementation.cookies
         /// </summary>
         public void RemoveCookieStore(string id)
         {
-            var iStore = (ICookieStoreInternal) _cookieStoreCollection.GetCookieStore(id);
-            if (iStore == null) return; // a browser destroyed before its store was created
-            var store = (CookieStore) iStore;
+            var store = (CookieStore) _cookieStoreCollection.GetCookieStore(id);
+            if (store == null) return; // a browser destroyed before its store was created
             store.Changed -= OnCookieStoreChanged;
             _cookieStoreCollection.Remove(id);
         }

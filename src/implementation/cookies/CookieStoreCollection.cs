@@ -18,7 +18,7 @@ namespace com.sap.nw.nwbc.browser_com.implementation.cookies
         /// <param name="store">new store</param>
         public void AddCookieStore(ICookieStore store)
         {
-            using (var fp = new Footprint("AddCookieStore", "Name=", store.ID)) {
+            using (new Footprint("AddCookieStore", "Name=", store.ID)) {
                 int idx = FindCookieStore(store.ID);
                 if (idx >= 0 && idx < this.Count) {
                     this[idx] = store;

@@ -30,7 +30,7 @@ namespace com.sap.nw.nwbc.browser_com.implementation {
     public BrowserManager(IBrowserService browserService, IPipeListener pipeListener, double fontSize) {
       _browserService = browserService;
       _pipeListener = pipeListener;
-      _pipeManager = new PipeManager(this, this, fontSize); // 'this' instance is also used as IEventListener
+      _pipeManager = new PipeManager(this, this, fontSize); // 'this' instance is also used as INewBrowserListener
     }
 
     /// <summary>

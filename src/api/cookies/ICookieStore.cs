@@ -54,7 +54,7 @@ namespace com.sap.nw.nwbc.browser_com.api.cookies {
   }
 
   /// <summary>
-  /// internal interface for CookieStoreOld and CookieStoreInternalOld
+  /// internal interface of CookieStore
   /// </summary>
   public interface ICookieStoreInternal {
     /// <summary>

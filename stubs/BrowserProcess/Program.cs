@@ -14,6 +14,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using com.sap.nw.nwbc.pipelib.NamedPipes;
 using com.sap.nw.nwbc.pipelib.NamedPipes.Utils;
+using com.sap.nw.nwbc.util.win32;
 
 namespace com.sap.nw.nwbc.browserprocess
 {
@@ -132,14 +133,14 @@ namespace com.sap.nw.nwbc.browserprocess
                 case "ExecWB":
                     switch (int.Parse(p["cmdID"]))
                     {
-                        case 22: // OLECMDID_REFRESH
+                        case (int)Native.OLECMDID.OLECMDID_REFRESH:
                             load = browser.Loads;
                             followUp = () => Load(browser, load, browser.Url, "", "", "");
                             break;
-                        case 23: // OLECMDID_STOP
+                        case (int)Native.OLECMDID.OLECMDID_STOP:
                             browser.Loads++;
                             break;
-                        case 63: // OLECMDID_OPTICAL_ZOOM: an empty pvaIn asks for the zoom
+                        case (int)Native.OLECMDID.OLECMDID_OPTICAL_ZOOM: // an empty pvaIn asks for the zoom
                             if (p["pvaIn"] != "")
                                 browser.Properties["Zoom"] = p["pvaIn"];
                             values["pvaOut"] = browser.Properties.GetOrAdd("Zoom", "100");

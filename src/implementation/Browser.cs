@@ -211,7 +211,6 @@ namespace com.sap.nw.nwbc.browser_com.implementation {
                      */
                     if (!Native.SetForegroundWindow(_hWndMainFrame))
                     {
-                        IntPtr hWndCurrent = Native.GetForegroundWindow();
                         Log.Debug("WARNING: SetForegroundWindow returned false topping SAPGUI window");
                     }
                 } else
